@@ -258,6 +258,10 @@ AppliesTo:          {4}
 							reqData.SendingToken = ProcessUserNameToken(ePARAMS[ELEMENT_SENDING_TOKEN_AUXILARY_DATA]);
 							break;
 
+					case USER_TOKEN_TYPE_UID:
+						reqData.SendingToken = ProcessUIDToken(ePARAMS[ELEMENT_SENDING_TOKEN_AUXILARY_DATA]);
+						break;
+
 					case USER_TOKEN_TYPE_KERBEROS:
 						reqData.SendingToken = ProcessKerberosToken(ePARAMS[ELEMENT_SENDING_TOKEN_AUXILARY_DATA]);
 						break;
@@ -385,6 +389,7 @@ AppliesTo:          {4}
 							// because GetX509Token always returns an X509SecurityToken.
 							X509SecurityToken tokenX509 = (X509SecurityToken)ProcessX509Token((XmlElement)childNode);
 							authObject = new TlsAuthentication(tokenX509.Certificate);
+							reqData.ClientCertificate = tokenX509.Certificate;
 
 							Console.WriteLine("  " + tokenX509.Certificate.FriendlyName  + "\r\n");
 							break;
