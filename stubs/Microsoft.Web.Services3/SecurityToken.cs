@@ -70,7 +70,7 @@ namespace Microsoft.Web.Services3.Security.Tokens
 		/// <summary>
 		/// appSettings entry naming the manager types (assembly-qualified, separated by ';').
 		/// </summary>
-		public const string ManagersAppSetting = "securityTokenManagers";
+		private const string ManagersAppSetting = "securityTokenManagers";
 
 		public abstract string TokenType { get; }
 
