@@ -122,11 +122,11 @@ namespace Tests
 		[Fact]
 		public void TlsAuthenticationGoesThroughInBothClients()
 		{
-			foreach (string client in new[] { "", "e" })
+			string input = Sample("issue-x509-tls.xml");
+			foreach (string[] args in new[] { new[] { input }, new[] { "e", input } })
 			{
 				string output;
-				string input = Sample("issue-x509-tls.xml");
-				Assert.Equal(0, (client == "") ? Run(out output, input) : Run(out output, client, input));
+				Assert.Equal(0, Run(out output, args));
 
 				Assert.Contains("TLS Authentication", output);
 				Assert.Contains("UserID=\"SampleStsClient\"", output);

@@ -70,8 +70,7 @@ namespace com.eldavex.Security.STS.Client
 				AppliesTo = configuration.appliesTo,
 				EmbeddedToken = configuration.embeddedToken,
 				SendingToken = token,
-				RequestParameters = configuration.requestParameters,
-				ClientCertificate = configuration.clientCertificate
+				RequestParameters = configuration.requestParameters
 			};
 			object authObject = (configuration.clientCertificate != null) ? new TlsAuthentication(configuration.clientCertificate) : null;
 			return CustomXmlSecTokenServiceClient.ProcessSecurityToken(reqData, authObject);
