@@ -224,13 +224,13 @@ namespace com.eldavex.Security.Tokens.TestCustomXmlToken
 		/// <exclude />
 		public override bool SupportsDataEncryption
 		{
-			get { return true; }
+			get { return false; }
 		}
 
 		/// <exclude />
 		public override bool SupportsDigitalSignature
 		{
-			get { return true; }
+			get { return false; }
 		}
 
 		/// <exclude />
