@@ -522,7 +522,6 @@ AppliesTo:          {4}
 
 			private SecurityToken GetKerberosToken(String targetPrincipal)
 				{
-				SecurityToken token = null;
 				if (targetPrincipal == null || targetPrincipal.Trim().Length == 0)
 					{
 					throw new ArgumentNullException(ELEMENT_KERB_TOKEN_TARGET_PRINCIPAL);
@@ -534,9 +533,7 @@ AppliesTo:          {4}
 ", targetPrincipal));
 
 				// Get Kerberos TGS ticket
-				token = new KerberosToken(targetPrincipal);
-
-				return token;
+				return new KerberosToken(targetPrincipal);
 			}
 
 			private StoreLocation ConvertX509StoreLocation(string storeLocation)
@@ -688,7 +685,6 @@ Subject Name  : {2}
 						if (wEx.Response != null)
 							{
 							WebResponse webResp = wEx.Response;
-							string message = wEx.Message;
 
 							// The response stream is neither closed nor disposed here.
 							Stream stream = webResp.GetResponseStream();
@@ -835,7 +831,7 @@ Subject Name  : {2}
 					if (reqData.SentMessage != null)
 						{
 						Console.WriteLine("===== Sent SOAP to STS server ============\r\n");
-						Console.WriteLine(((XmlDocument)reqData.SentMessage).DocumentElement.OuterXml);
+						Console.WriteLine(reqData.SentMessage.DocumentElement.OuterXml);
 						}
 
 					// show result

@@ -28,8 +28,7 @@ namespace com.eldavex.Security.Tokens.TestCustomXmlToken
 		/// <returns>SecurityToken that handles token type</returns>
 		public override SecurityToken LoadTokenFromXml(XmlElement element)
 		{
-            TestCustomXmlToken token = new TestCustomXmlToken(element);
-			return token;
+			return new TestCustomXmlToken(element);
 		}
 
 	}
