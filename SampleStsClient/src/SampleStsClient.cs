@@ -81,7 +81,7 @@ namespace com.eldavex.Demo.SampleStsClient
 			private const string		ELEMENT_X509_TOKEN_STORE_NAME			= "storeName";
 			private const string		ELEMENT_X509_TOKEN_SUBJECT_NAME			= "subjectName";
 			
-			private const string		VALUE_X509_STORE_LOCATION_USER_NAME	= "CURRENTUSER";
+			private const string		VALUE_X509_STORE_LOCATION_CURRENT_USER	= "CURRENTUSER";
 			private const string		VALUE_X509_STORE_LOCATION_LOCAL_MACHINE	= "LOCALMACHINE";
 			
 			private const string		VALUE_X509_STORE_NAME_CA			= "CA";
@@ -544,7 +544,7 @@ AppliesTo:          {4}
 					case VALUE_X509_STORE_LOCATION_LOCAL_MACHINE:
 						return StoreLocation.LocalMachine;
 
-					case VALUE_X509_STORE_LOCATION_USER_NAME:
+					case VALUE_X509_STORE_LOCATION_CURRENT_USER:
 						return StoreLocation.CurrentUser;
 	
 					default:
